@@ -1,6 +1,9 @@
 using HarmonyLib;
 using MelonLoader;
 
+[assembly: MelonInfo(typeof(ScheduleIDifficultyOverhaul.DifficultyMod), "Difficulty Overhaul", "0.1.4", "Difficulty Overhaul developers")]
+[assembly: MelonGame("TVGS", "Schedule I")]
+
 namespace ScheduleIDifficultyOverhaul;
 
 public sealed class DifficultyMod : MelonMod
@@ -22,6 +25,7 @@ public sealed class DifficultyMod : MelonMod
     public override void OnInitializeMelon()
     {
         settings = new();
+        GameWorld.NotificationSink = message => hud.Notify(message, clock.Now);
         patches = new("example.schedulei.difficultyoverhaul");
         NpcArsenal.Initialize(patches);
         RivalGangs.Initialize(patches);

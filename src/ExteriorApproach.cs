@@ -42,6 +42,36 @@ internal static class ExteriorApproach
         return spawn != null ? spawn.position : property.transform.position;
     }
 
+    /// <summary>
+    /// Tries the NPC spawn point, the player spawn point and the property origin, in that order,
+    /// against the exterior anchors around PreferredPosition. The first with a complete path from a
+    /// nearby anchor gives the center, and the anchors are cached for it. For example, a property
+    /// without an NPC spawn point starts with its player spawn point.
+    /// </summary>
+    internal static bool TryResolve(Property property, out Vector3 center, out string detail)
+    {
+        center = Vector3.zero;
+        List<string> results = new();
+        List<Point> anchors = CollectExteriorAnchors(PreferredPosition(property));
+        NavMeshPath path = new();
+        foreach (var (label, transform) in new[] { ("NPC spawn point", property.NPCSpawnPoint),
+                     ("player spawn point", property.SpawnPoint), ("property origin", property.transform) })
+        {
+            List<Point> candidate = new();
+            Add(candidate, property.PropertyName + " " + label, transform, 4f);
+            if (candidate.Count == 0) { results.Add($"{label}: {TransformText(transform)}"); continue; }
+            if (TryCandidate(candidate[0], anchors, path, out center, out string result))
+            {
+                CacheAnchors(center, anchors);
+                detail = result;
+                return true;
+            }
+            results.Add(result);
+        }
+        detail = string.Join("; ", results);
+        return false;
+    }
+
     internal static bool TryFindArrival(Vector3 center, int slot, out Vector3 point, out string detail)
     {
         point = Vector3.zero;

@@ -117,7 +117,7 @@ internal sealed class PropertyRaids
             unavailable,
             now >= _defenseDeadline);
         SetDefenseStatus(now, killed);
-        if (outcome == RaidOutcome.Pending) return;
+        if (outcome == RaidOutcome.Continuing) return;
         if (outcome == RaidOutcome.Repelled)
         {
             Finish($"Raid repelled at {_target.PropertyName}. Workers and stock are safe.", now, options);

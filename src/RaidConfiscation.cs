@@ -365,7 +365,7 @@ internal static class RaidConfiscation
         }
         else
         {
-            kind = ContrabandKind.None;
+            kind = ContrabandKind.Standard;
         }
         return ContrabandPolicy.ShouldSeize(kind, (int)definition.legalStatus,
             (int)definition.Category, definition.ID);

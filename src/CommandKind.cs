@@ -1,0 +1,3 @@
+namespace ScheduleIDifficultyOverhaul;
+
+internal enum CommandKind { Error, Help, Status, Police, Raid, Gang, Cancel }
