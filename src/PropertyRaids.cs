@@ -587,10 +587,11 @@ internal sealed class PropertyRaids
     }
 
     /// <summary>
-    /// Rounds up and floors at zero. For example, 2.1 shows as 3 and -0.5 shows as 0.
+    /// Rounds up and floors at zero, ignoring float noise below a millisecond. For example, 2.1 shows
+    /// as 3, 180.0001 (a 180 s deadline taken from a late clock) as 180 and -0.5 as 0.
     /// </summary>
     private static int Seconds(float value)
-        => (int)Math.Ceiling(Math.Max(0f, value));
+        => (int)Math.Ceiling(Math.Round(Math.Max(0f, value), 3));
 
     private void SetWarningStatus(float now)
     {
