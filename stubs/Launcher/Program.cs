@@ -45,7 +45,7 @@ while (!Application.QuitRequested && !(inputEnded && typed.IsEmpty && !untilQuit
     last = now;
     while (typed.TryDequeue(out var line)) Il2CppScheduleOne.Console.SubmitCommand(line);
     foreach (var text in shown.Keys.ToArray())
-        if (text == null || !text.gameObject.activeInHierarchy) shown[text] = "";
+        if (!text.gameObject.activeInHierarchy) shown[text] = "";
     foreach (var text in UnityEngine.Object.FindObjectsOfType<Text>())
     {
         if (shown.TryGetValue(text, out var before) && before == text.text) continue;

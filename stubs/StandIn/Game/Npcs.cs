@@ -9,9 +9,10 @@
 //   waypoint's right and the second 0.6 m to its left and 1 m back; when the first member arrives the
 //   group moves on to the next waypoint, looping;
 // - combat walks to within the weapon's range of the target, then strikes every cooldown (a gun
-//   uses a round a shot and reloads when empty); every strike hits, and only NPC targets take damage
-//   (the player's health is not modelled); it gives up beyond GiveUpRange, after
-//   GiveUpAfterSuccessfulHits hits, or when the target is down.
+//   uses a round a shot and reloads when empty); a punch always lands and a shot hits with the gun's
+//   hit chance, going from HitChance_MinRange at MinUseRange to HitChance_MaxRange at MaxUseRange;
+//   only NPC targets take damage (the player's health is not modelled); it gives up beyond
+//   GiveUpRange, after GiveUpAfterSuccessfulHits hits, or when the target is down.
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Il2CppFishNet.Connection;
@@ -389,7 +390,8 @@ namespace Il2CppScheduleOne.Combat
             if (gun != null && gun.currentAmmo <= 0) { gun.currentAmmo = gun.MagazineSize; nextStrike = Time.time + gun.ReloadTime; return; }
             if (gun != null) gun.currentAmmo--;
             nextStrike = Time.time + Math.Max(0.1f, weapon.CooldownDuration);
-            if (victim == null) return;
+            var reach = Mathf.Clamp01((distance - weapon.MinUseRange) / Math.Max(0.01f, weapon.MaxUseRange - weapon.MinUseRange));
+            if (victim == null || (gun != null && UnityEngine.Random.value > gun.HitChance_MinRange + (gun.HitChance_MaxRange - gun.HitChance_MinRange) * reach)) return;
             victim.ReceiveImpact(new Impact(targetPosition + Vector3.up, (targetPosition - transform.position).normalized, 1f,
                 weapon.Damage, gun != null ? EImpactType.Bullet : EImpactType.Punch, Npc.NetworkObject));
             if (++successfulHits >= GiveUpAfterSuccessfulHits) Disable_Networked(null);
