@@ -99,7 +99,7 @@ public sealed class JobTests(World world)
         world.Type("do raid Bungalow now");
         Assert.Contains("Mod raids, gang attacks and backup cancelled. No raid losses applied.", world.Type("do cancel"));
         Assert.DoesNotContain(PoliceOfficer.Officers, officer => officer.Behaviour.CombatBehaviour.Enabled);
-        Assert.Contains("No raid or gang event", world.Type("do status") + "No raid or gang event");
+        Assert.False(world.Part<PropertyRaids>("raids").HasActiveEvent);
         Assert.False(world.Part<EventGate>("gate").CanStart(world.Part<EventClock>("clock").Now + 60f, false, 0f));
     }
 

@@ -135,8 +135,6 @@ namespace Il2CppScheduleOne.Cartel
         }
 
         public void RemoveGoonMate(CartelGoon mate) => mates.Remove(mate);
-
-        public int MateCount => mates.Count;
     }
 }
 
@@ -152,8 +150,6 @@ namespace Il2CppScheduleOne.Quests
 
     public class Quest : MonoBehaviour
     {
-        public string Title = "";
-
         public EQuestState State { get; set; }
     }
 

@@ -25,7 +25,6 @@ namespace Il2CppScheduleOne.ItemFramework
     public class ItemDefinition : ScriptableObject
     {
         public string ID = "";
-        public string Name = "";
         public ELegalStatus legalStatus;
         public EItemCategory Category;
 

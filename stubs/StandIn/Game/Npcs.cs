@@ -51,7 +51,6 @@ namespace Il2CppScheduleOne.NPCs
 
         public NPCData NPCData => Profile != null ? Profile.Data : null;
         public string ID => NPCData?.ID ?? "";
-        public string FirstName => NPCData?.FirstName ?? "";
         public string FullName => NPCData == null ? "" : $"{NPCData.FirstName} {NPCData.LastName}".Trim();
         public Guid GUID => guid;
         public bool IsActive => _IsActive_k__BackingField;
@@ -282,8 +281,6 @@ namespace Il2CppScheduleOne.NPCs.Relation
 {
     public sealed class NPCRelationData : Il2CppSystem.Object
     {
-        public float RelationDelta;
-        public bool Unlocked;
     }
 }
 
@@ -321,13 +318,9 @@ namespace Il2CppScheduleOne.Combat
         public Impact(Vector3 hitPoint, Vector3 impactForceDirection, float impactForce, float impactDamage,
             EImpactType impactType, NetworkObject impactSource)
         {
-            HitPoint = hitPoint; ImpactForceDirection = impactForceDirection; ImpactForce = impactForce;
             ImpactDamage = impactDamage; ImpactType = impactType; ImpactSource = impactSource;
         }
 
-        public Vector3 HitPoint { get; }
-        public Vector3 ImpactForceDirection { get; }
-        public float ImpactForce { get; }
         public float ImpactDamage { get; }
         public EImpactType ImpactType { get; }
         public NetworkObject ImpactSource { get; }

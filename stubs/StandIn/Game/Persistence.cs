@@ -23,14 +23,9 @@ namespace Il2CppScheduleOne.Persistence
 
     public sealed class SaveInfo : Il2CppSystem.Object
     {
-        public SaveInfo(string savePath, int saveSlotNumber, string organisationName)
-        {
-            SavePath = savePath; SaveSlotNumber = saveSlotNumber; OrganisationName = organisationName;
-        }
+        public SaveInfo(string savePath) => SavePath = savePath;
 
         public string SavePath { get; }
-        public int SaveSlotNumber { get; }
-        public string OrganisationName { get; }
     }
 
     public sealed class LoadManager : Singleton<LoadManager>
@@ -68,10 +63,8 @@ namespace Il2CppScheduleOne.Persistence
         {
             saveInfo = null;
             if (!Directory.Exists(saveFolderPath)) return false;
-            var file = Path.Combine(saveFolderPath, SaveFileName);
-            if (requireGameFile && !File.Exists(file)) return false;
-            var name = File.Exists(file) ? Persistence.Datas.TownData.Read(file).organisation : "";
-            saveInfo = new SaveInfo(Path.GetFullPath(saveFolderPath), saveSlotIndex, name);
+            if (requireGameFile && !File.Exists(Path.Combine(saveFolderPath, SaveFileName))) return false;
+            saveInfo = new SaveInfo(Path.GetFullPath(saveFolderPath));
             return true;
         }
 

@@ -47,9 +47,10 @@ namespace Il2CppScheduleOne.PlayerScripts
             if (!PlayerList.Contains(this)) PlayerList.Add(this);
         }
 
+        /// <summary>The first player to start on this machine is its local player.</summary>
         internal protected override void OnStartClient()
         {
-            Local = this;
+            Local ??= this;
             PlayerLoaded = true;
         }
     }

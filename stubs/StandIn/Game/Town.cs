@@ -66,7 +66,6 @@ namespace Il2CppScheduleOne.Persistence.Datas
     {
         private static readonly JsonSerializerOptions options = new() { IncludeFields = true, PropertyNameCaseInsensitive = true };
 
-        public string organisation = "";
         public PlayerData player = new();
         public ItemData[] items = [];
         public WeaponData[] weapons = [];
@@ -183,7 +182,7 @@ namespace Il2CppScheduleOne.Persistence.Datas
                 _ => ScriptableObject.CreateInstance<ItemDefinition>(),
             };
             definition.ID = item.id;
-            definition.Name = definition.name = item.name;
+            definition.name = item.name;
             definition.legalStatus = (ELegalStatus)item.legalStatus;
             definition.Category = (EItemCategory)item.category;
             return definition;

@@ -67,8 +67,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
-
-        public static implicit operator Il2CppArrayBase<T>(T[] array) => array == null ? null : new Il2CppReferenceArray<T>(array);
     }
 
     public sealed class Il2CppReferenceArray<T> : Il2CppArrayBase<T>

@@ -12,22 +12,17 @@ namespace MelonLoader
     {
         public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
         {
-            SystemType = type; Name = name; Version = version; Author = author;
+            SystemType = type; Name = name;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class MelonGameAttribute : Attribute
     {
-        public MelonGameAttribute(string developer, string name) { Developer = developer; Name = name; }
-
-        public string Developer { get; }
-        public string Name { get; }
+        public MelonGameAttribute(string developer, string name) { }
     }
 
     public abstract class MelonBase
@@ -94,8 +89,6 @@ namespace MelonLoader
             public void Msg(string text) => Write(name, text);
 
             public void Warning(string text) => Write(name, "[WARNING] " + text);
-
-            public void Error(string text) => Write(name, "[ERROR] " + text);
         }
     }
 

@@ -106,12 +106,10 @@ public sealed class MelonPreferences_Entry<T> : MelonPreferences_Entry
     internal MelonPreferences_Entry(string identifier, T defaultValue, string displayName, string description)
     {
         Identifier = identifier; DisplayName = displayName; Description = description;
-        DefaultValue = defaultValue; Value = defaultValue;
+        Value = defaultValue;
     }
 
     public T Value { get; set; }
-
-    public T DefaultValue { get; }
 
     internal override string ValueText => Value switch
     {

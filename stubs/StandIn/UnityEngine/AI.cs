@@ -9,10 +9,6 @@ namespace UnityEngine.AI;
 public struct NavMeshHit
 {
     public Vector3 position { get; set; }
-
-    public bool hit { get; set; }
-
-    public float distance { get; set; }
 }
 
 public enum NavMeshPathStatus
@@ -48,7 +44,7 @@ public static class NavMesh
         hit = default;
         if (!float.IsFinite(sourcePosition.x) || !float.IsFinite(sourcePosition.y) || !float.IsFinite(sourcePosition.z) ||
             Math.Abs(sourcePosition.y) > maxDistance) return false;
-        hit = new NavMeshHit { position = new Vector3(sourcePosition.x, 0f, sourcePosition.z), hit = true, distance = Math.Abs(sourcePosition.y) };
+        hit = new NavMeshHit { position = new Vector3(sourcePosition.x, 0f, sourcePosition.z) };
         return true;
     }
 
@@ -68,14 +64,19 @@ public static class NavMesh
         CalculatePath(sourcePosition, targetPosition, filter.areaMask, path);
 }
 
-/// <summary>The agent only holds its query settings; NPCMovement does the walking.</summary>
+/// <summary>
+/// The agent only holds its query settings and per-area costs (every area starts at Unity's default
+/// cost of 1); NPCMovement does the walking.
+/// </summary>
 public sealed class NavMeshAgent : Behaviour
 {
+    private readonly float[] areaCosts = Enumerable.Repeat(1f, 32).ToArray();
+
     public int agentTypeID { get; set; }
 
     public int areaMask { get; set; } = NavMesh.AllAreas;
 
     public float speed { get; set; } = 2.5f;
 
-    public float GetAreaCost(int areaIndex) => areaIndex is >= 0 and < 32 ? 1f : throw new ArgumentOutOfRangeException(nameof(areaIndex));
+    public float GetAreaCost(int areaIndex) => areaCosts[areaIndex];
 }

@@ -44,8 +44,6 @@ public struct Quaternion
 {
     internal float yaw;
 
-    public static Quaternion identity => default;
-
     public static Quaternion Euler(float x, float y, float z) => new() { yaw = y };
 
     public static Vector3 operator *(Quaternion rotation, Vector3 point)
@@ -77,12 +75,10 @@ public static class Mathf
 
 public static class Random
 {
-    private static System.Random source = new();
+    private static readonly System.Random source = new();
 
     /// <summary>A value from 0 to 1 inclusive.</summary>
     public static float value => (float)source.NextDouble();
 
     public static float Range(float min, float max) => min + (max - min) * value;
-
-    public static void InitState(int seed) => source = new System.Random(seed);
 }

@@ -71,12 +71,8 @@ public class Object : Il2CppObjectBase
     public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
 
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-        original switch
-        {
-            GameObject gameObject => (T)(Object)Cloner.Clone(gameObject, parent, worldPositionStays),
-            Component component => (T)(Object)Cloner.Clone(component.gameObject, parent, worldPositionStays).components[component.gameObject.components.IndexOf(component)],
-            _ => throw new ArgumentException("Only GameObjects and components can be instantiated."),
-        };
+        original is GameObject gameObject ? (T)(Object)Cloner.Clone(gameObject, parent, worldPositionStays)
+            : throw new ArgumentException("Only GameObjects can be instantiated here.");
 
     public static Il2CppArrayBase<T> FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
 
@@ -120,8 +116,6 @@ public sealed class GameObject : Object
     }
 
     public Transform transform { get; private set; }
-
-    public GameObject gameObject => this;
 
     public bool activeSelf => active;
 
@@ -239,10 +233,6 @@ public sealed class Transform : Component
 
     public Transform root => parentTransform is null ? this : parentTransform.root;
 
-    public int childCount => children.Count;
-
-    public Transform GetChild(int index) => children[index];
-
     public Vector3 position
     {
         get => parentTransform is null ? localPosition : parentTransform.TransformPoint(localPosition);
@@ -260,8 +250,6 @@ public sealed class Transform : Component
     public Vector3 TransformPoint(Vector3 point) => position + rotation * point;
 
     public Vector3 InverseTransformPoint(Vector3 point) => Quaternion.Inverse(rotation) * (point - position);
-
-    public void SetParent(Transform newParent) => SetParent(newParent, true);
 
     public void SetParent(Transform newParent, bool worldPositionStays)
     {
