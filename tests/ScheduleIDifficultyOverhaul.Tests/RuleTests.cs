@@ -51,6 +51,16 @@ public sealed class RuleTests(World world)
         Assert.Equal(reply.StartsWith("Raid test started") || active, raids.HasActiveEvent);
     }
 
+    /// <summary>A 180 s deadline on a late float clock (1906.1 + 180 - 1906.1 = 180.0001) still shows 180s.</summary>
+    [Fact]
+    public void DefenseTimerShowsWholeSecondsOnALateClock()
+    {
+        world.Load();
+        var raids = world.Part<PropertyRaids>("raids");
+        Assert.True(raids.TryForceRaid("Bungalow", 1906.1f, true, out _));
+        Assert.EndsWith("/ 180s", raids.StatusText);
+    }
+
     /// <param name="setup">worker>code moves the Bungalow's worker (carrying 2 seeds) to that property;
     /// player puts the player, carrying 3 product, inside the target; unowned sells the target.</param>
     [Theory]

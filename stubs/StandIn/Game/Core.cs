@@ -3,7 +3,6 @@
 // own: a line that no patch takes is answered with "Unknown command".
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.Events;
 
 namespace Il2CppScheduleOne
 {
@@ -110,6 +109,8 @@ namespace Il2CppScheduleOne.DevUtilities
 
 namespace Il2CppScheduleOne.GameTime
 {
+    using UnityEngine.Events;
+
     /// <summary>Holds the game-time speed and the sleep events that NPCs subscribe to.</summary>
     public sealed class TimeManager : DevUtilities.NetworkSingleton<TimeManager>
     {
@@ -162,25 +163,6 @@ namespace Il2CppScheduleOne.PlayerTasks
         public void CancelTask()
         {
             if (TaskManager.Instance != null && TaskManager.Instance.CurrentTask == this) TaskManager.Instance.CurrentTask = null;
-        }
-    }
-}
-
-namespace UnityEngine.Events
-{
-    public delegate void UnityAction();
-
-    public sealed class UnityEvent
-    {
-        private readonly List<UnityAction> listeners = new();
-
-        public void AddListener(UnityAction call) => listeners.Add(call);
-
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-
-        public void Invoke()
-        {
-            foreach (var listener in listeners.ToArray()) listener();
         }
     }
 }

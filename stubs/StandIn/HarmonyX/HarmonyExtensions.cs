@@ -1,5 +1,5 @@
 // Stand-in for HarmonyX's Harmony.UnpatchSelf, which Lib.Harmony (the real Harmony this project uses)
-// lacks: it removes every patch made under this Harmony instance's id.
+// lacks; not HarmonyX's code. It removes every patch made under this Harmony instance's id.
 namespace HarmonyLib;
 
 public static class HarmonyExtensions
