@@ -165,7 +165,7 @@ public sealed class JobTests(World world)
     [Fact]
     public void ChangedSettingTakesEffectAfterRestart()
     {
-        var directory = Directory.CreateTempSubdirectory("difficulty-settings-").FullName;
+        var directory = World.NewFolder();
         var save = Path.Combine(World.Root, "stubs", "Save");
         World.Launch(directory, "", save);
         var file = Path.Combine(directory, "UserData", "MelonPreferences.cfg");
@@ -177,7 +177,7 @@ public sealed class JobTests(World world)
     [Fact]
     public void SmokeFixturePassesOnACopiedSave()
     {
-        var copy = Directory.CreateTempSubdirectory("difficulty-smoke-").FullName;
+        var copy = World.NewFolder();
         var original = Path.Combine(World.Root, "stubs", "Save");
         File.Copy(Path.Combine(original, LoadManager.SaveFileName), Path.Combine(copy, LoadManager.SaveFileName));
         File.WriteAllText(Path.Combine(copy, "difficulty-smoke.fixture"), $"no-live-save\noriginal-save={original}\n");

@@ -16,9 +16,10 @@ public sealed class WorldCollection : ICollectionFixture<World>
 /// boots to its menu, and each test loads a fresh copy of the stand-in save. Console and log lines
 /// are captured so a test can read what the player would see.
 /// </summary>
-public sealed class World
+public sealed class World : IDisposable
 {
     internal static readonly string Root = FindRoot();
+    private static readonly string scratch = Directory.CreateTempSubdirectory("difficulty-tests-").FullName;
     private readonly StringWriter output = new();
 
     public World()
@@ -31,6 +32,11 @@ public sealed class World
 
     internal string LoadLog { get; }
 
+    /// <summary>A new empty folder under the run's scratch folder, which Dispose removes.</summary>
+    internal static string NewFolder() => Directory.CreateDirectory(Path.Combine(scratch, Guid.NewGuid().ToString("N"))).FullName;
+
+    public void Dispose() => Directory.Delete(scratch, true);
+
     internal DifficultyMod Mod => (DifficultyMod)MelonBase.RegisteredMelons.Single();
 
     internal Settings Settings => (Settings)typeof(DifficultyMod).GetField("settings", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Mod)!;
@@ -42,7 +48,7 @@ public sealed class World
     {
         LoadManager.Instance.ExitToMenu();
         Frame.Step(0.02f);
-        var copy = Directory.CreateTempSubdirectory("difficulty-save-").FullName;
+        var copy = NewFolder();
         var json = File.ReadAllText(Path.Combine(Root, "stubs", "Save", LoadManager.SaveFileName));
         File.WriteAllText(Path.Combine(copy, LoadManager.SaveFileName), edit == null ? json : edit(json));
         Assert.True(LoadManager.TryLoadSaveInfo(copy, 1, out var info, true));
