@@ -102,9 +102,9 @@ namespace Il2CppScheduleOne.Persistence
         {
             if (!IsGameLoaded) return;
             var main = SceneManager.GetActiveScene();
-            foreach (var gameObject in GameObject.FindObjectsOfType<Transform>(true))
-                if (gameObject != null && gameObject.parent == null && gameObject.gameObject.scene.handle == main.handle)
-                    UnityEngine.Object.DestroyImmediate(gameObject.gameObject);
+            foreach (var transform in UnityEngine.Object.FindObjectsOfType<Transform>(true))
+                if (transform != null && transform.parent == null && transform.gameObject.scene.handle == main.handle)
+                    UnityEngine.Object.DestroyImmediate(transform.gameObject);
             Persistence.Datas.Town.ClearRegistries();
             Il2CppFishNet.InstanceFinder.ServerManager.StopConnection();
             SceneManager.SetActiveScene(Game.MenuScene);
