@@ -129,7 +129,7 @@ namespace Il2CppScheduleOne.Persistence.Datas
                 dealer.IsRecruited = true;
                 dealer.Cash = person.cash;
                 dealer.overflowSlots = new Il2CppReferenceArray<ItemSlot>(Enumerable.Range(0, 4).Select(_ => new ItemSlot()).ToArray());
-                Stock(dealer.Inventory, person.items);
+                Fill(dealer.Inventory.ItemSlots, person.items);
                 Dealer.AllPlayerDealers.Add(dealer);
             }
             foreach (var person in data.civilians) BuildNpc<NPC>(person.first, person.last, person.position);
@@ -234,7 +234,7 @@ namespace Il2CppScheduleOne.Persistence.Datas
             {
                 var employee = BuildNpc<Employee>(person.first, person.last, person.position);
                 employee.AssignedProperty = property;
-                Stock(employee.Inventory, person.items);
+                Fill(employee.Inventory.ItemSlots, person.items);
                 property.Employees.Add(employee);
             }
             foreach (var pot in data.pots)
@@ -365,8 +365,6 @@ namespace Il2CppScheduleOne.Persistence.Datas
             child.transform.position = position;
             return child.transform;
         }
-
-        private static void Stock(NPCInventory inventory, StackData[] items) => Fill(inventory.ItemSlots, items);
 
         private static void Fill(Il2CppSystem.Collections.Generic.List<ItemSlot> slots, StackData[] items)
         {
