@@ -112,7 +112,7 @@ internal sealed class NativeSmokeTest
             // The marker needs an "original-save=" line holding an absolute path, so separation
             // from the source can be checked.
             if (originalSaveLine == null ||
-                !Path.IsPathFullyQualified(originalSaveLine["original-save=".Length..]))
+                !Path.IsPathFullyQualified(originalSaveLine["original-save=".Length..].Trim().Trim('"')))
             {
                 throw new InvalidOperationException("The fixture marker must identify the absolute original-save path.");
             }
