@@ -34,7 +34,7 @@ internal static class PolicePolicy
         Math.Min(Math.Clamp(configured, 1, 40), Math.Max(nativeTotal, 0));
 
     internal static int PopulationGoal(int configured) =>
-        Math.Clamp(configured, 30, 40);
+        Math.Clamp(configured, PolicePopulationPolicy.MinimumPopulation, PolicePopulationPolicy.MaximumPopulation);
 
     internal static int OutsideGoal(int low, int high, float pressure, int total)
     {

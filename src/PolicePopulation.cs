@@ -87,7 +87,8 @@ internal sealed partial class PolicePopulation
 
         // At most 6 officers are created per pass when immediate, otherwise 2, so large gaps fill
         // over several passes.
-        var createThisPass = PolicePopulationPolicy.CreateThisPass(target, TotalCount(), immediate ? 6 : 2);
+        var createThisPass = PolicePopulationPolicy.CreateThisPass(target, TotalCount(),
+            immediate ? PolicePopulationPolicy.CreationBatch : PolicePopulationPolicy.BackgroundCreationBatch);
         if (createThisPass == 0 || Time.realtimeSinceStartup < retryAfter) return TotalCount();
 
         try

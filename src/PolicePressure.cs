@@ -190,10 +190,11 @@ internal sealed partial class PolicePressure
 
     private void BuildCompactRoutes()
     {
-        if (compactRoutes.Count >= 24) return;
+        if (compactRoutes.Count >= PatrolSpreadPolicy.MaximumCompactRoutes) return;
         beatPath ??= new NavMeshPath();
         // At most two beats per call and 24 in total, spreading navmesh path work over refreshes.
-        for (var produced = 0; produced < 2 && pendingBeats.Count > 0 && compactRoutes.Count < 24; produced++)
+        for (var produced = 0; produced < PatrolSpreadPolicy.RouteBuildBudget && pendingBeats.Count > 0 &&
+            compactRoutes.Count < PatrolSpreadPolicy.MaximumCompactRoutes; produced++)
         {
             var chosen = -1;
             var bestSources = int.MaxValue;
@@ -403,7 +404,7 @@ internal sealed partial class PolicePressure
         BuildCompactRoutes();
         // A pair is added only when two more leased officers still fit. Example: desired 6 with 4
         // leased spawns; with 6 leased, 8 > 6 stops.
-        if (extraPatrols.Count + 2 > desired || !ChoosePatrolRoute(out var route, out var phase) || route == null) return;
+        if (extraPatrols.Count + PatrolSpreadPolicy.PairSize > desired || !ChoosePatrolRoute(out var route, out var phase) || route == null) return;
         var point = route.Waypoints[phase];
         if (point == null) return;
 
@@ -440,7 +441,7 @@ internal sealed partial class PolicePressure
                 officer.StartFootPatrol(group, initiallyHidden);
             }
             // Both officers must have joined the native group; a partial pair is rolled back.
-            if (group.Members.Count != 2) throw new InvalidOperationException("The native street patrol did not form a two-officer pair.");
+            if (group.Members.Count != PatrolSpreadPolicy.PairSize) throw new InvalidOperationException("The native street patrol did not form a two-officer pair.");
             groups.Add(group); poolWarning = false;
         }
         catch (Exception exception)
