@@ -242,9 +242,7 @@ internal static class ExteriorApproach
             }
             // Ranks anchors by distance to the snapped NavMesh position, not the raw candidate
             // position.
-            foreach (Point anchor in System.Linq.Enumerable.Take(
-                         System.Linq.Enumerable.OrderBy(anchors, p => DistanceSquared(p.Position, hit.position)),
-                         12))
+            foreach (Point anchor in anchors.OrderBy(p => DistanceSquared(p.Position, hit.position)).Take(12))
             {
                 if (NavMesh.SamplePosition(anchor.Position, out NavMeshHit anchorHit,
                         anchor.Radius, NavMesh.AllAreas) &&

@@ -248,7 +248,7 @@ internal sealed partial class PolicePressure
                     waypoint.transform.position = index == 0 ? first : second;
                     // Each waypoint faces the other one; PairStartUsable derives the pair offsets
                     // from this rotation.
-                    waypoint.transform.rotation = Tangent((index == 0 ? second - first : first - second));
+                    waypoint.transform.rotation = Tangent(index == 0 ? second - first : first - second);
                     waypoints[index] = waypoint.transform;
                 }
                 compact.Waypoints = new Il2CppReferenceArray<Transform>(waypoints);

@@ -494,7 +494,7 @@ internal sealed partial class RivalGangs
         {
             if (!attacker.Released && IsFighting(attacker.Goon) &&
                 attacker.Goon.NetworkObject != null &&
-                attacker.Goon.NetworkObject!.Pointer == source!.Pointer)
+                attacker.Goon.NetworkObject.Pointer == source.Pointer)
                 return true;
         }
         return false;
