@@ -448,13 +448,13 @@ internal sealed class PropertyRaids
             _deployed.Add(npc);
             try
             {
-                var po = npc.TryCast<PoliceOfficer>();
-            var reason = npc.Health == null ? "missing health" :
-                npc.Health.IsDead ? "dead" :
-                !npc.IsConscious ? "unconscious" :
-                !npc.gameObject.activeInHierarchy ? "inactive GameObject" :
-                po != null && !po.IsActive ? "native IsActive=false" :
-                po != null && po.CurrentBuilding != null ? "still inside " + po.CurrentBuilding.name : "";
+                var officer = npc.TryCast<PoliceOfficer>();
+                var reason = npc.Health == null ? "missing health" :
+                    npc.Health.IsDead ? "dead" :
+                    !npc.IsConscious ? "unconscious" :
+                    !npc.gameObject.activeInHierarchy ? "inactive GameObject" :
+                    officer != null && !officer.IsActive ? "native IsActive=false" :
+                    officer != null && officer.CurrentBuilding != null ? "still inside " + officer.CurrentBuilding.name : "";
                 if (!string.IsNullOrEmpty(reason)) invalidReasons.Add($"{npc.name}: {reason}");
                 else _members.Add(new RaidMember(npc));
             }
@@ -575,10 +575,10 @@ internal sealed class PropertyRaids
                     }
                     else
                     {
-                        var po = member.Officer;
+                        var officer = member.Officer;
                         // An officer who goes inactive or enters a building has left the fight and
                         // counts as unavailable.
-                        if (po != null && (!po.IsActive || po.CurrentBuilding != null)) unavailable++;
+                        if (officer != null && (!officer.IsActive || officer.CurrentBuilding != null)) unavailable++;
                     }
                 }
                 catch { unavailable++; }
