@@ -2,7 +2,7 @@ using System;
 
 namespace ScheduleIDifficultyOverhaul;
 
-/// <summary>Value object that orders source-club placements before route-count changes and then spacing.</summary>
+/// <summary>Value object that orders source-route placements before route-count changes and then spacing.</summary>
 internal readonly record struct PatrolPlacement(
     int SourceGroups,
     int RouteGroups,
