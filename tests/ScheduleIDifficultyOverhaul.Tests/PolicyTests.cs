@@ -192,8 +192,10 @@ public sealed class PolicyTests
     [InlineData(2, 2, true, float.NaN, 2, 2, true, 0f, false)]
     [InlineData(2, 2, true, 1f, 2, 2, true, float.PositiveInfinity, true)]
     [InlineData(2, 2, true, 1f, 2, 2, true, -9f, true)]    // negative clearance counts as zero
-    public void PlacementOrdersSourceRoutesCompactThenClearance(int s, int r, bool compact, float clear, int cs, int cr, bool ccompact, float cclear, bool expected) =>
-        Assert.Equal(expected, PatrolSpreadPolicy.Better(new(s, r, compact, clear), new(cs, cr, ccompact, cclear)));
+    public void PlacementOrdersSourceRoutesCompactThenClearance(int sourceGroups, int routeGroups, bool compact, float clearance,
+        int currentSourceGroups, int currentRouteGroups, bool currentCompact, float currentClearance, bool expected) =>
+        Assert.Equal(expected, PatrolSpreadPolicy.Better(new(sourceGroups, routeGroups, compact, clearance),
+            new(currentSourceGroups, currentRouteGroups, currentCompact, currentClearance)));
 
     [Theory]
     [InlineData(false, 0f, true, 99f, true)]   // unreserved beats reserved whatever the clearance
