@@ -164,21 +164,21 @@ internal sealed partial class PolicePressure
     }
     private long SourceKey(FootPatrolRoute route)
     {
-        foreach (var pair in compactRoutes)
-            if (pair.Route != null && pair.Route.Pointer == route.Pointer)
-                return pair.Source.Route!.Pointer.ToInt64();
-        foreach (var pair in retiredRoutes)
-            if (pair.Route != null && pair.Route.Pointer == route.Pointer)
-                return pair.Source.Route!.Pointer.ToInt64();
+        foreach (var compact in compactRoutes)
+            if (compact.Route != null && compact.Route.Pointer == route.Pointer)
+                return compact.Source.Route!.Pointer.ToInt64();
+        foreach (var compact in retiredRoutes)
+            if (compact.Route != null && compact.Route.Pointer == route.Pointer)
+                return compact.Source.Route!.Pointer.ToInt64();
         return route.Pointer.ToInt64();
     }
 
     private bool IsCompactRoute(FootPatrolRoute route)
     {
-        foreach (var pair in compactRoutes)
-            if (pair.Route != null && pair.Route.Pointer == route.Pointer) return true;
-        foreach (var pair in retiredRoutes)
-            if (pair.Route != null && pair.Route.Pointer == route.Pointer) return true;
+        foreach (var compact in compactRoutes)
+            if (compact.Route != null && compact.Route.Pointer == route.Pointer) return true;
+        foreach (var compact in retiredRoutes)
+            if (compact.Route != null && compact.Route.Pointer == route.Pointer) return true;
         return false;
     }
     private float Clearance(Vector3 point)
